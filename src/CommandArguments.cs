@@ -11,13 +11,10 @@ namespace Replay.Quanevex.Handlers
     using Replay.Common.Containers.Implementation.Collections;
     using Replay.Common.Contracts.Lvm;
     using Replay.Common.Contracts.Metadata.Storage;
-    using Replay.Common.Contracts.MetadataServiceAccessors;
     using Replay.Common.Contracts.Raid;
     using Replay.Common.Contracts.Storage;
-    using Replay.Common.Contracts.Utilities;
     using Replay.Common.Contracts.Utilities.Converters;
     using Replay.Common.Implementation.Drivers;
-    using Replay.Common.Implementation.KeyManagement;
     using Replay.Common.Implementation.Lvm;
     using Replay.Common.Implementation.Raid;
     using Replay.Common.Implementation.Utilities;

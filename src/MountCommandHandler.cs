@@ -4,8 +4,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Replay.Common.Implementation.Utilities;
 using Replay.Core.Contracts.RecoveryPoints;
-using Replay.Agent.Implementation.LVM;
-using Replay.Agent.Implementation.Raid;
 using Replay.Quanevex.Commands;
 using Replay.Common.Contracts.Metadata.Storage;
 using Replay.Common.Contracts.Metadata.System;
