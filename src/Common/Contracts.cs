@@ -14,6 +14,7 @@ namespace Replay.Common.Contracts.Metadata.Storage
 
 namespace Replay.Common.Contracts.Metadata.System
 {
+    // the CentOS-based families, told apart by their major version; any other system is Unknown
     public enum OperatingSystemFamily
     {
         Unknown, CentosLinux6_X, CentosLinux7_X, CentosLinux8_X, OelLinux6_X, OelLinux7_X, OelLinux8_X, RhelLinux6_X, RhelLinux7_X, RhelLinux8_X
