@@ -121,7 +121,9 @@ namespace Replay.Quanevex.Tests
         public void MountListAndUnmountAVolume()
         {
             var mountPath = Directory.CreateTempSubdirectory().FullName;
-            var device = Regex.Match(Run(string.Empty, WithCore("mount", "machineA", "2", "1", mountPath)), "Attached to '(.+)'").Groups[1].Value;
+            var output = Run(string.Empty, WithCore("mount", "machineA", "2", "1", mountPath));
+            var device = Regex.Match(output, "Attached to '(.+)'").Groups[1].Value;
+            Assert.Contains(string.Format("Mounting '{0}' to '{1}' as readonly... success.", device, mountPath), output);
             Assert.Equal(File.ReadAllText(Path.Combine(_core.Folder, "files/numbers.txt")), File.ReadAllText(Path.Combine(mountPath, "numbers.txt")));
             Assert.Matches(device + " +ext3 +" + mountPath, Run(string.Empty, "list-volumes"));
             Assert.Contains("Successfully unmounted remote recovery point volume.", Run(string.Empty, "unmount", device));
