@@ -150,7 +150,12 @@ namespace Replay.Quanevex.Handlers
         {
             var deviceId = LinuxDeviceId.FromPath(devicePath);
             var source = LinuxMountPoint.GetMountPoints().FirstOrDefault(mp => mp.DeviceId == deviceId && mp.MountPath != mountPath);
-            foreach (var file in files.Where(f => source != null && f.StartsWith(source.MountPath.TrimEnd('/') + "/", StringComparison.Ordinal)))
+            if (source == null)
+            {
+                return;
+            }
+
+            foreach (var file in files.Where(f => f.StartsWith(source.MountPath.TrimEnd('/') + "/", StringComparison.Ordinal)))
             {
                 var extents = LinuxUtilities.Execute("filefrag", string.Format("-e -b{0} {1}", blockSize, Path.Combine(mountPath, Path.GetRelativePath(source.MountPath, file))));
                 foreach (Match extent in Regex.Matches(extents, @"^\s*\d+:\s*\d+\.\.\s*\d+:\s*(\d+)\.\.\s*(\d+):", RegexOptions.Multiline))

@@ -210,8 +210,9 @@ namespace Replay.Common.Implementation.Drivers
         public void EnableVolumeLogging(VolumeName volume)
         {
             var partition = _hardware.Partitions.First(p => p.GuidName == volume.DisplayName);
-            _blksnap.AttachDevice(partition.DevicePath, _dmm.GetBitmapStoragePath(partition));
-            File.Create(_dmm.GetBitmapStoragePath(partition)).Dispose();
+            var storagePath = _dmm.GetBitmapStoragePath(partition);
+            _blksnap.AttachDevice(partition.DevicePath, storagePath);
+            File.Create(storagePath).Dispose();
         }
 
         public string RequestSnapshot(string devicePath, bool useMemoryStorage)

@@ -59,14 +59,17 @@ namespace Replay.Common.Implementation.Utilities
 
         public static bool ExecuteLvmCommand(string arguments, ref string stdOut)
         {
-            var result = Run("lvm", arguments);
-            stdOut = result.Output;
-            return result.ExitCode == 0;
+            return Succeeds("lvm", arguments, ref stdOut);
         }
 
         public static bool ExecuteRaidCommand(string arguments, ref string stdOut)
         {
-            var result = Run("mdadm", arguments);
+            return Succeeds("mdadm", arguments, ref stdOut);
+        }
+
+        private static bool Succeeds(string fileName, string arguments, ref string stdOut)
+        {
+            var result = Run(fileName, arguments);
             stdOut = result.Output;
             return result.ExitCode == 0;
         }
