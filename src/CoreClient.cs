@@ -38,7 +38,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public RecoveryPointsManagement RecoveryPointsManagement { get; private set; }
     }
 
-    // The Core's calls over HTTP, with the user's credentials
+    // The Core's calls over HTTPS, with the user's credentials
     public class RecoveryPointsManagement
     {
         private static readonly JsonSerializerOptions JsonOptions = new JsonSerializerOptions { Converters = { new JsonStringEnumConverter() } };
@@ -48,7 +48,7 @@ namespace Replay.Core.Contracts.RecoveryPoints
         public RecoveryPointsManagement(ServerInformation server)
         {
             _server = server;
-            _http = new HttpClient { BaseAddress = new Uri(string.Format("http://{0}:{1}/", server.Server, server.Port)), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+            _http = new HttpClient { BaseAddress = new Uri(string.Format("https://{0}:{1}/", server.Server, server.Port)), Timeout = System.Threading.Timeout.InfiniteTimeSpan };
             _http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
                 Convert.ToBase64String(Encoding.UTF8.GetBytes(string.Format("{0}:{1}", server.UserName, server.Password))));
         }

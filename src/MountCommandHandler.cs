@@ -67,7 +67,7 @@ namespace Replay.Quanevex.Handlers
 
         private bool CanMountFs(FileSystemType fsType, bool canMountXfs = true)
         {
-            return fsType.IsLinux() && fsType != FileSystemType.Ext4 && fsType != FileSystemType.Iso9660 && fsType != FileSystemType.F2Fs &&
+            return fsType.IsLinux() && fsType != FileSystemType.Iso9660 && fsType != FileSystemType.F2Fs &&
                    (fsType != FileSystemType.Xfs | canMountXfs);
         }
 
@@ -156,7 +156,7 @@ namespace Replay.Quanevex.Handlers
             }
             else if (!mountedLvm && !mountedRaid && (mountFlags & MountFlags.NoAutomount) != MountFlags.NoAutomount)
             {
-                var fs = FileSystemTypeConverter.ToFileSystemType(fsInfo.FsType);
+                var fs = FileSystemTypeConverter.ToFileSystemType(fsInfo?.FsType);
                 if (CanMountFs(fs, canMountXfs))
                 {
                     result = MountDevice(devicePath, mountPath, fs, (mountFlags & MountFlags.Writable) != MountFlags.Writable);

@@ -133,7 +133,7 @@ namespace Replay.Common.Implementation.Drivers
         {
             var fullPath = Path.GetFullPath(path);
             var mountPoint = LinuxMountPoint.GetMountPoints()
-                .Where(mp => fullPath.StartsWith(mp.MountPath.TrimEnd('/') + "/", StringComparison.Ordinal))
+                .Where(mp => (fullPath + "/").StartsWith(mp.MountPath.TrimEnd('/') + "/", StringComparison.Ordinal))
                 .OrderBy(mp => mp.MountPath.Length).LastOrDefault();
             return mountPoint == null ? null : Partitions.FirstOrDefault(p => p.DeviceId == mountPoint.DeviceId);
         }

@@ -1,5 +1,7 @@
-// Stand-in for the Core server, which this machine lacks. It answers the project's Core client on localhost from a
+// Stand-in for the Core server, which this machine lacks. It answers the project's Core client over HTTPS on localhost from a
 // folder <machine>/<yyyyMMddHHmmss UTC>/<volume name>.img and refuses other credentials than the ones it was started with.
+// On its first start it makes a certificate for localhost, keeps it in the user's application data folder and adds it to
+// the user's trusted roots.
 // dotnet run --project stubs/CoreServer -- <repository folder> <port> <user> <password>
 using System;
 using System.Collections.Generic;
@@ -8,9 +10,14 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace CoreServer
 {
@@ -20,9 +27,23 @@ namespace CoreServer
         {
             var root = Path.GetFullPath(args[0]);
             var authorization = "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(args[2] + ":" + args[3]));
+            var tls = new TcpListener(IPAddress.Loopback, int.Parse(args[1]));
+            var inner = new TcpListener(IPAddress.Loopback, 0);
+            inner.Start();
+            var innerPort = ((IPEndPoint)inner.LocalEndpoint).Port;
+            inner.Stop();
             var listener = new HttpListener();
-            listener.Prefixes.Add(string.Format("http://localhost:{0}/", args[1]));
+            listener.Prefixes.Add(string.Format("http://localhost:{0}/", innerPort));
             listener.Start();
+            var certificate = Certificate();
+            tls.Start();
+            new Thread(() =>
+            {
+                while (true)
+                {
+                    _ = Forward(tls.AcceptTcpClient(), innerPort, certificate);
+                }
+            }) { IsBackground = true }.Start();
             Console.WriteLine("Core stand-in serving '{0}' on port {1}", root, args[1]);
             while (true)
             {
@@ -90,6 +111,43 @@ namespace CoreServer
 
             response.ContentType = "application/json";
             response.OutputStream.Write(JsonSerializer.SerializeToUtf8Bytes(answer));
+        }
+
+        // HTTPS in front of the plain listener, which only this machine reaches
+        private static async Task Forward(TcpClient client, int innerPort, X509Certificate2 certificate)
+        {
+            using (client)
+            using (var stream = new SslStream(client.GetStream()))
+            using (var inner = new TcpClient("localhost", innerPort))
+            {
+                try
+                {
+                    await stream.AuthenticateAsServerAsync(certificate);
+                    await Task.WhenAny(stream.CopyToAsync(inner.GetStream()), inner.GetStream().CopyToAsync(stream));
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine(ex.Message);
+                }
+            }
+        }
+
+        private static X509Certificate2 Certificate()
+        {
+            var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData, Environment.SpecialFolderOption.Create), "quanevex-core-stand-in.pfx");
+            if (!File.Exists(path))
+            {
+                var request = new CertificateRequest("CN=localhost", RSA.Create(2048), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                var created = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddYears(5));
+                File.WriteAllBytes(path, created.Export(X509ContentType.Pfx));
+                using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Add(X509CertificateLoader.LoadCertificate(created.Export(X509ContentType.Cert)));
+                }
+            }
+
+            return X509CertificateLoader.LoadPkcs12FromFile(path, null);
         }
 
         // a volume image's file system and whether it is a whole disk, as blkid finds them on the image

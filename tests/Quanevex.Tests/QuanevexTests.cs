@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Replay.Quanevex.Tests
 {
-    // As root: a Core repository (machineA: an ext3 volume, then a partitioned disk and the volume again; machineB: nothing)
+    // As root: a Core repository (machineA: an ext3 volume and an empty one, then a partitioned disk (ext3, ext4) and the volume again; machineB: nothing)
     // served by the Core stand-in; the working directory is the project's root, where the settings find the GRUB stand-in
     public class CoreFixture
     {
@@ -28,9 +28,9 @@ namespace Replay.Quanevex.Tests
             Folder = Directory.CreateTempSubdirectory("quanevex").FullName;
             Sh("mkdir -p files/p2 repo/machineA/20261201120000 repo/machineA/20261205093000 repo/machineB && echo hello > files/hello.txt && " +
                "seq 1 20000 > files/numbers.txt && echo second > files/p2/second.txt && truncate -s 16M root.img && mkfs.ext3 -q -d files root.img && " +
-               "cp root.img repo/machineA/20261201120000 && cp root.img repo/machineA/20261205093000 && D=repo/machineA/20261205093000/disk.img && " +
+               "cp root.img repo/machineA/20261201120000 && truncate -s 1M repo/machineA/20261201120000/zero.img && cp root.img repo/machineA/20261205093000 && D=repo/machineA/20261205093000/disk.img && " +
                "truncate -s 24M $D && printf 'label: dos\\nstart=2048,size=16384\\nstart=18432\\n' | sfdisk -q $D && " +
-               "mkfs.ext3 -q -d files -E offset=1048576 $D 8M && mkfs.ext3 -q -d files/p2 -E offset=9437184 $D 15M");
+               "mkfs.ext3 -q -d files -E offset=1048576 $D 8M && mkfs.ext4 -q -d files/p2 -E offset=9437184 $D 15M");
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
@@ -130,6 +130,10 @@ namespace Replay.Quanevex.Tests
             Assert.False(File.Exists(device));
             Assert.DoesNotContain(Path.GetFileName(device), _core.Sh("losetup -a"));
             Assert.DoesNotContain(device, Run(string.Empty, "list-volumes"));
+
+            output = Run(string.Empty, WithCore("mount", "machineA", "2", "2", mountPath));
+            Assert.Contains("WARNING! Mounting raw RP to the system can lead to the unexpected result.", output);
+            Run(string.Empty, "unmount", Regex.Match(output, "Attached to '(.+)'").Groups[1].Value);
         }
 
         [Fact]
@@ -175,10 +179,12 @@ namespace Replay.Quanevex.Tests
                 Assert.True(long.Parse(_core.Sh("stat -c %b snap/s.img")) * 512 < new FileInfo(Path.Combine(_core.Folder, "snap/s.img")).Length);
                 _core.Sh("mount -o ro,loop snap/s.img snap/m");
                 Assert.Equal(File.ReadAllText(Path.Combine(_core.Folder, "files/numbers.txt")), File.ReadAllText(Path.Combine(_core.Folder, "snap/m/numbers.txt")));
+                _core.Sh("mkdir snap/source && mount " + loop + " snap/source");
+                Assert.Contains("We can not put snapshot of device to itself.", Run(string.Empty, "snapshot", loop, Path.Combine(_core.Folder, "snap/source")));
             }
             finally
             {
-                _core.Sh("umount snap/m || true; losetup -d " + loop);
+                _core.Sh("umount snap/m snap/source || true; losetup -d " + loop);
             }
         }
 
