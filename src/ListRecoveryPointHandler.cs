@@ -55,8 +55,8 @@ namespace Replay.Quanevex.Handlers
 			var arguments = ListRecoveryCommandArgument.CreateFromInteractive(Parser.CommandArguments.Arguments.Split(' '), state.GetAgents());
             if (null != arguments)
 			{
-                var storages = state.GetRecoveryPoints(arguments.MachineId, arguments.NumberOfRecoveryPoints);
-                DisplayRPs(arguments.MachineId, storages);
+                var recoveryPoints = state.GetRecoveryPoints(arguments.MachineId, arguments.NumberOfRecoveryPoints);
+                DisplayRPs(arguments.MachineId, recoveryPoints);
 			}
 			else
 			{
@@ -70,8 +70,8 @@ namespace Replay.Quanevex.Handlers
             if (null != args)
             {
                 Console.WriteLine("Listing recovery points for '{0}'...", args.MachineId);
-                var storages = StateManager.GetRecoveryPoints(args.MachineId, args.NumberOfRecoveryPoints);
-                DisplayRPs(args.MachineId, storages);
+                var recoveryPoints = StateManager.GetRecoveryPoints(args.MachineId, args.NumberOfRecoveryPoints);
+                DisplayRPs(args.MachineId, recoveryPoints);
             }
             else
             {
