@@ -768,7 +768,7 @@ namespace Replay.Quanevex.Handlers
                     if (_useFileExtents && (fsType != FileSystemType.Xfs) && (fsType != FileSystemType.Swap) && (fsType != FileSystemType.Jfs) && (fsType != FileSystemType.Ext2))
                     {
                         var mountTempDir = Path.Combine("/tmp", partition.UniqueId.ToString());
-                        bool nssMounted = false;
+                        bool snapshotMounted = false;
 
                         try
                         {
@@ -776,7 +776,7 @@ namespace Replay.Quanevex.Handlers
 
                             var args = LinuxUtilities.GetMountArgs(fsType, true, snapshotDevicePath);
                             LinuxUtilities.MountDevice(snapshotDevicePath, mountTempDir, args, _mountTimeout);
-                            nssMounted = true;
+                            snapshotMounted = true;
 
                             ExcludeCopyOnWriteStorageFileExtentsFromBitmap(snapshotDevicePath, mountTempDir, linuxFs.FsType, linuxFs.BlockSize, fsBitmap, dmm);
                             ExcludeBitmapStorageFileExtentsFromBitmap(snapshotDevicePath, mountTempDir, linuxFs.FsType, linuxFs.BlockSize, fsBitmap, dmm);
@@ -787,7 +787,7 @@ namespace Replay.Quanevex.Handlers
                         }
                         finally
                         {
-                            if (nssMounted)
+                            if (snapshotMounted)
                             {
                                 LinuxUtilities.UnmountDevice(mountTempDir, false, true);
                                 Directory.Delete(mountTempDir);
